@@ -27,7 +27,7 @@ namespace MassLynxSampleMonitor
 SPL目录是项目数据目录下的SampleDb文件夹，程序只支持单项目文件，不支持多项目使用。
 目前更新周期已弃用，采用了自动检测。";
         // 程序正常关闭
-        public static void ApplicationExit(bool restart = false)
+        public static void ApplicationExit(bool wantToRestart = false)
         {
             // Shuts down in order: main window, tray icon, mutex, WPF application, then restart or
             // exit. The mutex is released before Application.Restart so the new process passes the
@@ -59,7 +59,7 @@ SPL目录是项目数据目录下的SampleDb文件夹，程序只支持单项目
             _wpfApplication?.Shutdown();
 
             // 如果需要重启
-            if (restart)
+            if (wantToRestart)
             {
                 System.Windows.Forms.Application.Restart();
             }
