@@ -89,8 +89,8 @@ public partial class MainWindow : Window, IDisposable
             HandleInitializationError(ex);
         }
 
-        // The array size comes from the configured panel, row and column counts.
-        // CreateSamplePanelGrid still lays out a fixed 8 columns and 6 rows per panel.
+        // The array size comes from the configured panel, row and column counts, and
+        // CreateSamplePanelGrid lays out each panel from it.
         _samplePanels = new SampleCell[panelCount, rowCount, columnCount];
         InitializeSamplePanels();
     }
@@ -664,16 +664,16 @@ public partial class MainWindow : Window, IDisposable
 
         // 列定义
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(30) });
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < _samplePanels.GetLength(2); i++)
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(48) });
 
         // 行定义
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(30) });
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < _samplePanels.GetLength(1); i++)
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(48) });
 
         // 添加表头
-        for (var col = 0; col < 8; col++)
+        for (var col = 0; col < _samplePanels.GetLength(2); col++)
         {
             TextBlock header = new() { Text = (col + 1).ToString() };
             Grid.SetRow(header, 0);
@@ -682,14 +682,14 @@ public partial class MainWindow : Window, IDisposable
         }
 
         // 添加行标题和按钮
-        for (var row = 0; row < 6; row++)
+        for (var row = 0; row < _samplePanels.GetLength(1); row++)
         {
             TextBlock rowHeader = new() { Text = ((char)('A' + row)).ToString() };
             Grid.SetRow(rowHeader, row + 1);
             Grid.SetColumn(rowHeader, 0);
             grid.Children.Add(rowHeader);
 
-            for (var col = 0; col < 8; col++)
+            for (var col = 0; col < _samplePanels.GetLength(2); col++)
             {
                 var item = _samplePanels[panelIndex, row, col];
                 // 从样品格对象获取按钮实例，这样以后获取行列位置就可以直接取自样品格对象而不是实际的按钮了。
