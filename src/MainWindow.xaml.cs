@@ -84,8 +84,8 @@ public partial class MainWindow : Window, IDisposable
         }
         catch (Exception ex)
         {
-            // If this path is taken, iniReader may stay unassigned, and the grid is then built
-            // with the 2×6×8 defaults.
+            // HandleInitializationError ends the process through Program.ApplicationExit, with or
+            // without a restart, so the window is never built without iniReader.
             HandleInitializationError(ex);
         }
 

@@ -31,7 +31,7 @@ SPL目录是项目数据目录下的SampleDb文件夹，程序只支持单项目
         {
             // Shuts down in order: main window, tray icon, mutex, WPF application, then restart or
             // exit. The mutex is released before Application.Restart so the new process passes the
-            // single-instance check.
+            // single-instance check; this process ends in both cases.
             try
             {
                 // 先关闭主程序
@@ -61,7 +61,9 @@ SPL目录是项目数据目录下的SampleDb文件夹，程序只支持单项目
             // 如果需要重启
             if (wantToRestart)
             {
+                // Application.Restart starts the new process and returns, so this one still ends here.
                 System.Windows.Forms.Application.Restart();
+                Environment.Exit(0);
             }
             else
             {
