@@ -328,9 +328,10 @@ public partial class MainWindow : Window, IDisposable
         {
             try
             {
-                // The result is null when the file holds the JSON literal null, and the caller's
-                // loop then asks again.
-                settings = JsonSerializer.Deserialize<ConfigSettings>(File.ReadAllText("settings.json"))!;
+                // A file holding the JSON literal null is reported like an unreadable one, and the
+                // settings dialog is shown.
+                settings = JsonSerializer.Deserialize<ConfigSettings>(File.ReadAllText("settings.json"))
+                    ?? throw new JsonException("配置文件内容为空");
             }
             catch (Exception ex)
             {

@@ -171,9 +171,9 @@ namespace MassLynxSampleMonitor
                         }
 
                         // A queue line is tab-separated: the user list name, then a field starting
-                        // "Samples N to M:". Lines with a single field are skipped.
+                        // "Samples N to M:". Lines with no or a single field are skipped.
                         var line = child.Value.Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                        if(line.Length == 1)
+                        if(line.Length <= 1)
                         {
                             if (child.Value == "No queue")
                                 isNoQueue = true;

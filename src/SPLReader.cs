@@ -112,7 +112,7 @@ namespace MassLynxSampleMonitor
                 {
                     string paramName = $"@Index{i}";
                     paramNames.Add(paramName);
-                    parameters.Add(new OleDbParameter(paramName, OleDbType.Integer) { Value = indexes[i] - 1 });
+                    parameters.Add(new OleDbParameter(paramName, OleDbType.Integer) { Value = indexes[i] });
                 }
                 string sql = $"SELECT [Index], SAMPLE_LOCATION FROM ANALYSIS WHERE [Index] IN ({string.Join(",", paramNames)})";
                 using (var cmd = new OleDbCommand(sql, _dbConnection))
