@@ -172,22 +172,22 @@ namespace MassLynxSampleMonitor
 
                         // A queue line is tab-separated: the user list name, then a field starting
                         // "Samples N to M:". Lines with no or a single field are skipped.
-                        var line = child.Value.Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                        if(line.Length <= 1)
+                        var fields = child.Value.Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        if(fields.Length <= 1)
                         {
                             if (child.Value == "No queue")
                                 isNoQueue = true;
                             continue;
                         }
                         // 样品区间匹配
-                        var matchimatch = _sampleRegex.Match(line[1]);
-                        if (!matchimatch.Success)
+                        var match = _sampleRegex.Match(fields[1]);
+                        if (!match.Success)
                             continue;
 
                         // 提取样品区间
-                        string userSample = line[0].Trim();
-                        if (!int.TryParse(matchimatch.Groups[1].Value, out int start) ||
-                            !int.TryParse(matchimatch.Groups[2].Value, out int end))
+                        string userSample = fields[0].Trim();
+                        if (!int.TryParse(match.Groups[1].Value, out int start) ||
+                            !int.TryParse(match.Groups[2].Value, out int end))
                             continue;
 
                         // 创建或更新队列条目
