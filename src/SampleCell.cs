@@ -167,7 +167,7 @@ namespace MassLynxSampleMonitor
             this._sampleButton = new Button()
             {
                 Tag = this,
-                Opacity = 0.3
+                Opacity = MainWindow.DefaultOpacity
 
             };
             _status = SampleStatus.Available;
