@@ -914,7 +914,7 @@ public partial class MainWindow : Window, IDisposable
         }
     }
 
-    void OnlyShowSelectedCellInfo(ICollection<SampleCell> sampleCells, string showMaxCountTip = null)
+    void OnlyShowSelectedCellInfo(ICollection<SampleCell> sampleCells, string tipText = null)
     {
         // 构建消息内容
         StringBuilder builder = new();
@@ -924,10 +924,10 @@ public partial class MainWindow : Window, IDisposable
             builder.AppendLine(GetCellStatusString(item));
         }
 
-        if (!string.IsNullOrEmpty(showMaxCountTip))
+        if (!string.IsNullOrEmpty(tipText))
         {
             builder.AppendLine();
-            builder.AppendLine(showMaxCountTip);
+            builder.AppendLine(tipText);
         }
         // 显示选定的样品格状态文本
         MessageBox.Show(builder.ToString(), "选定样品信息");

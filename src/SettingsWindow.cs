@@ -73,17 +73,17 @@ namespace MassLynxSampleMonitor
                 // still opens.
                 try
                 {
-                    string s = "";
+                    string projectPath = "";
                     IntPtr pszProjFilename = GetProjectFilename();
-                    // A zero pointer leaves s empty, which skips the prefill.
+                    // A zero pointer leaves projectPath empty, which skips the prefill.
                     if (pszProjFilename != IntPtr.Zero)
                     {
-                        s = Marshal.PtrToStringAnsi(pszProjFilename);
+                        projectPath = Marshal.PtrToStringAnsi(pszProjFilename);
                     }
-                    if (!string.IsNullOrEmpty(s))
+                    if (!string.IsNullOrEmpty(projectPath))
                     {
                         // For example, a project folder D:\Proj gives D:\Proj\SampleDb.
-                        txtSPLDirectory.Text = System.IO.Path.Combine(s, "SampleDb");
+                        txtSPLDirectory.Text = System.IO.Path.Combine(projectPath, "SampleDb");
                     }
                 }
                 catch (Exception)
